@@ -26,6 +26,11 @@ namespace PritaVel
 		protected sbyte*			m_pSource;
 		protected sbyte*			m_pComment;
 
+		public LayeredPngSaver()
+		{
+			m_pSaver	= PngNative.New<CLayeredPngSaver>();
+		}
+
 		/// <summary>
 		/// Deletes the saver first and then frees each metadata buffer, nulling each field so a
 		/// repeated call frees nothing twice.

@@ -1,0 +1,29 @@
+using System;
+
+namespace SysaRia.PEraser
+{
+    public enum TextureType
+    {
+        BLANK = tTEXTURETYPE.BLANK
+    }
+
+    public partial class PEraser
+    {
+        public PEraser()
+        {
+            unsafe
+            {
+                m_pPEraser = PritaVel.PngNative.New<CPEraser>();
+            }
+        }
+
+        private void DestroyNative()
+        {
+            unsafe
+            {
+                CPEraser.delete(m_pPEraser);
+                m_pPEraser = null;
+            }
+        }
+    }
+}
