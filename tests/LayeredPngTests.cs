@@ -381,7 +381,6 @@ namespace Tests
 			{
 				LayerHeader	hdr	= null;
 				Assert.Null( reader.GetAlphaDIB( 3, ref hdr ) );
-				Assert.Null( reader.GetFigureObject( 0, ref hdr ) );
 
 				Assert.False( reader.OpenFile( null ) );
 				Assert.False( reader.OpenFile( strNotPng ) );

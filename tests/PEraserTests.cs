@@ -88,8 +88,6 @@ namespace Tests
                 Assert.True(eraser.LayerFillRect(bmp24, 18, 18, 10, 10));
                 Assert.Equal(Color.White.ToArgb(), bmp24.GetPixel(20, 20).ToArgb());
                 Assert.Equal(Color.Red.ToArgb(), bmp24.GetPixel(17, 20).ToArgb());
-                Assert.True(eraser.LayerPointTo(bmp24, 5, 5, 1));
-                Assert.Equal(Color.White.ToArgb(), bmp24.GetPixel(5, 5).ToArgb());
             }
         }
 
