@@ -7,7 +7,7 @@ namespace PritaVel
 	{
 		/// <summary>
 		/// Native reader that every call in this class forwards to; it is deleted and nulled only
-		/// by Relese.
+		/// by Release.
 		/// </summary>
 		protected CLayeredPngReader*	m_pReader;
 
@@ -15,7 +15,7 @@ namespace PritaVel
 		/// Frees the native reader and nulls the field so a second release passes null to
 		/// PngNative.Delete instead of a freed pointer.
 		/// </summary>
-		unsafe private void Relese()
+		unsafe private void Release()
 		{
 			PngNative.Delete((void*)m_pReader);
 
@@ -460,12 +460,12 @@ namespace PritaVel
 		protected override void Dispose(bool bDisposing)
 		{
 			// Managed disposal frees the native reader; the finally block makes sure the base
-			// class is disposed even if Relese throws.
+			// class is disposed even if Release throws.
 			if( bDisposing )
 			{
 				try
 				{
-					Relese();
+					Release();
 				}
 				finally
 				{
@@ -474,7 +474,7 @@ namespace PritaVel
 			}
 			else
 			{
-				// The finalizer path does not call Relese, so m_pReader is freed only when Dispose
+				// The finalizer path does not call Release, so m_pReader is freed only when Dispose
 				// is called explicitly.
 				base.Dispose(false);
 			}

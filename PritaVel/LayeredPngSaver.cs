@@ -35,7 +35,7 @@ namespace PritaVel
 		/// Deletes the saver first and then frees each metadata buffer, nulling each field so a
 		/// repeated call frees nothing twice.
 		/// </summary>
-		unsafe private void Relese()
+		unsafe private void Release()
 		{
 			PngNative.Delete((void*)m_pSaver);
 
@@ -541,7 +541,7 @@ namespace PritaVel
 			{
 				try
 				{
-					Relese();
+					Release();
 				}
 				finally
 				{
