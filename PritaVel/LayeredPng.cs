@@ -49,7 +49,7 @@ namespace PritaVel
 
 			if( strUnicode == null )
 			{
-				szAnsi = (IntPtr)(0);
+				szAnsi = IntPtr.Zero;
 			}
 			else
 			{

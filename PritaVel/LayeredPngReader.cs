@@ -17,7 +17,7 @@ namespace PritaVel
 		/// </summary>
 		unsafe private void Release()
 		{
-			PngNative.Delete((void*)m_pReader);
+			PngNative.Delete(m_pReader);
 
 			m_pReader	= null;
 
@@ -101,7 +101,7 @@ namespace PritaVel
 				IntPtr	intData		= Marshal.AllocHGlobal(nDataSize);
 				// AllocHGlobal throws on failure rather than returning zero, so the null check
 				// mainly guards the cast.
-				pData		= (byte *)(void *)intData;
+				pData		= (byte *)intData;
 				if( pData != null )
 				{
 					IntPtr	intPtrData	= (IntPtr)pData;
@@ -299,7 +299,7 @@ namespace PritaVel
 			try
 			{
 				IntPtr	intData		= Marshal.AllocHGlobal(nDataSize);
-				puDataSetting		= (byte *)(void *)intData;
+				puDataSetting		= (byte *)intData;
 				if( puDataSetting != null )
 				{
 					IntPtr	intPtrData	= (IntPtr)puDataSetting;

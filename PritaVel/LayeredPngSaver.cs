@@ -37,7 +37,7 @@ namespace PritaVel
 		/// </summary>
 		unsafe private void Release()
 		{
-			PngNative.Delete((void*)m_pSaver);
+			PngNative.Delete(m_pSaver);
 
 			m_pSaver	= null;
 
@@ -156,10 +156,10 @@ namespace PritaVel
 
 				// The converted descriptor and the layer header are deleted even on failure;
 				// pBitmapData may still be null here.
-				PngNative.Delete((void*)pBitmapData);
+				PngNative.Delete(pBitmapData);
 				pBitmapData	= null;
 
-				PngNative.Delete((void*)pLayerHeader);
+				PngNative.Delete(pLayerHeader);
 				pLayerHeader	= null;
 			}
 
@@ -215,7 +215,7 @@ namespace PritaVel
 					pDataSetting	= null;
 				}
 
-				PngNative.Delete((void*)pLayerHeader);
+				PngNative.Delete(pLayerHeader);
 				pLayerHeader	= null;
 			}
 

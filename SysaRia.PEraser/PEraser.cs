@@ -32,7 +32,7 @@ namespace SysaRia.PEraser
                 void* pHDC_Rep = hdcRep.ToPointer();
                 void* pHDC_Alpha = hdcAlpha.ToPointer();
                 
-                return Convert.ToBoolean(m_pPEraser->FillRect((HDC__*)pHDC_Wnd, (HDC__*)pHDC_Rep, x, y, width, height, (HDC__*)pHDC_Alpha, nAlpha, null));
+                return m_pPEraser->FillRect((HDC__*)pHDC_Wnd, (HDC__*)pHDC_Rep, x, y, width, height, (HDC__*)pHDC_Alpha, nAlpha, null);
             }
         }
 
@@ -65,7 +65,7 @@ namespace SysaRia.PEraser
 
                     // Null device contexts with non-null layer data make the native eraser work on
                     // the locked bitmap's pixels instead of on window and backing contexts.
-                    lRet = Convert.ToBoolean(m_pPEraser->FillRect(null, null, x, y, width, height, null, nAlpha, LayerData));
+                    lRet = m_pPEraser->FillRect(null, null, x, y, width, height, null, nAlpha, LayerData);
 
                 }
                 finally
@@ -94,7 +94,7 @@ namespace SysaRia.PEraser
         {
             unsafe
             {
-                return Convert.ToBoolean(m_pPEraser->Initialize((tTEXTURETYPE)enTextureType));
+                return m_pPEraser->Initialize((tTEXTURETYPE)enTextureType);
             }
         }
 
@@ -107,7 +107,7 @@ namespace SysaRia.PEraser
                 void *pHDC_Rep = hdcRep.ToPointer();
                 void *pHDC_Alpha = hdcAlpha.ToPointer();
 
-                return  Convert.ToBoolean(m_pPEraser->PointTo((HDC__*)pHDC_Wnd, (HDC__*)pHDC_Rep, x, y, p, (HDC__*)pHDC_Alpha, null));
+                return m_pPEraser->PointTo((HDC__*)pHDC_Wnd, (HDC__*)pHDC_Rep, x, y, p, (HDC__*)pHDC_Alpha, null);
             }
         }
 
@@ -130,7 +130,7 @@ namespace SysaRia.PEraser
 
                     // Same native PointTo as the device context overload, with the context
                     // arguments null so the layer data is used.
-                    lRet = Convert.ToBoolean(m_pPEraser->PointTo(null, null, x, y, p, null, LayerData));
+                    lRet = m_pPEraser->PointTo(null, null, x, y, p, null, LayerData);
 
                 }
                 finally
@@ -151,7 +151,7 @@ namespace SysaRia.PEraser
             {
                 // The handle is passed through unchanged; whether the native side copies it or
                 // keeps it is up to CPEraser.
-                return Convert.ToBoolean(m_pPEraser->SetTextureBitmap((HBITMAP__*)newVal.ToPointer()));
+                return m_pPEraser->SetTextureBitmap((HBITMAP__*)newVal.ToPointer());
             }
         }
 
