@@ -33,13 +33,11 @@ namespace PritaVel
 			LayerName	= strLayerName;
 		}
 
-		public LayerHeader()
+		/// <summary>
+		/// LayerNo 0, all flags false and LayerName null.
+		/// </summary>
+		public LayerHeader() : this( 0 )
 		{
-			// The instance built here is separate and disposed at once; this object's own fields
-			// keep their defaults, with LayerNo 0, all flags false and LayerName null.
-			using( LayerHeader LayHdr = new LayerHeader( 0 ) )
-			{
-			}
 		}
 
 		private void DisposeSub()

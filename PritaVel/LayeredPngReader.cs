@@ -104,10 +104,9 @@ namespace PritaVel
 				pData		= (byte *)intData;
 				if( pData != null )
 				{
-					IntPtr	intPtrData	= (IntPtr)pData;
 					// The copy starts at the array's lower bound, which is zero for any byte[]
 					// created in C#.
-					Marshal.Copy(arPngData, arPngData.GetLowerBound(0), intPtrData, nDataSize);
+					Marshal.Copy(arPngData, arPngData.GetLowerBound(0), intData, nDataSize);
 					// The unmanaged copy is freed in the finally block right after this call, so
 					// the native reader must copy or finish parsing the data before it returns.
 					bRet	= PngNative.SetPngFromMem(m_pReader, pData, nDataSize);
@@ -141,9 +140,7 @@ namespace PritaVel
 		/// <returns></returns>
 		unsafe public bool IsUniquePNG()
 		{
-			bool	fRet	= PngNative.IsUniquePNG(m_pReader);
-
-			return	fRet;
+			return	PngNative.IsUniquePNG(m_pReader);
 		}
 
 		/// <summary>
@@ -152,9 +149,7 @@ namespace PritaVel
 		/// <returns></returns>
 		unsafe public int GetNumOfUnknown()
 		{
-			int		nRet	= PngNative.GetNumOfUnknown(m_pReader);
-
-			return	nRet;
+			return	PngNative.GetNumOfUnknown(m_pReader);
 		}
 
 		/// <summary>
@@ -164,13 +159,9 @@ namespace PritaVel
 		/// <returns>[UCL}ꊇ`</returns>
 		unsafe public UnknownChunkType GetChunkType(int nIndex)
 		{
-			CLayeredPngReader.tagUnknownChunkType	tType;
-			tType	 = PngNative.GetChunkType(m_pReader, nIndex);
-
-
 			// The native enum value is cast straight to UnknownChunkType, so the two enums must
 			// keep the same numeric values.
-			return	(UnknownChunkType)tType;
+			return	(UnknownChunkType)PngNative.GetChunkType(m_pReader, nIndex);
 		}
 
 		//=========================================
@@ -185,9 +176,7 @@ namespace PritaVel
 		unsafe public System.Drawing.Bitmap GetAlphaDIB(int nIndex, ref LayerHeader pOutHeader)
 		{
 			//  Default - Bitmap[𐶬
-			System.Drawing.Bitmap	pRet	= GetAlphaDIB(nIndex, ref pOutHeader, true, false);
-
-			return pRet;
+			return GetAlphaDIB(nIndex, ref pOutHeader, true, false);
 		}
 
 		/// <summary>
@@ -214,9 +203,7 @@ namespace PritaVel
 		unsafe public SerializeFigureObj[] GetFigureObject(int nIndex, ref LayerHeader pOutHeader)
 		{
 			// Same defaults as the two-argument GetAlphaDIB: top-down and false for the last flag.
-			SerializeFigureObj[]	pRet	= GetFigureObject(nIndex, ref pOutHeader, true, false);
-
-			return pRet;
+			return GetFigureObject(nIndex, ref pOutHeader, true, false);
 		}
 
 		/// <summary>
@@ -240,9 +227,7 @@ namespace PritaVel
 		{
 			// The pointer refers to memory held by the native reader; read it before
 			// ReleaseUnknownChunk, CloseFile or Dispose.
-			IntPtr	pRet	= new IntPtr(PngNative.GetUnknownPointer(m_pReader,nIndex));
-
-			return	pRet;
+			return	new IntPtr(PngNative.GetUnknownPointer(m_pReader,nIndex));
 		}
 
 		/// <summary>
@@ -253,9 +238,7 @@ namespace PritaVel
 		unsafe public long GetUnknownSize(int nIndex)
 		{
 			// The native size is widened to long so large chunk sizes are not truncated.
-			long	lnRet	= (long)PngNative.GetUnknownSize(m_pReader, nIndex);
-
-			return	lnRet;
+			return	(long)PngNative.GetUnknownSize(m_pReader, nIndex);
 		}
 
 		/// <summary>
@@ -267,9 +250,7 @@ namespace PritaVel
 		{
 			// The ANSI chunk-type string is copied into a managed string, so the result stays
 			// valid after the reader is released.
-			string	lpRet	= AnsiToUnicodeString(PngNative.GetUnknownType(m_pReader, nIndex));
-
-			return	lpRet;
+			return	AnsiToUnicodeString(PngNative.GetUnknownType(m_pReader, nIndex));
 		}
 
 
@@ -302,10 +283,9 @@ namespace PritaVel
 				puDataSetting		= (byte *)intData;
 				if( puDataSetting != null )
 				{
-					IntPtr	intPtrData	= (IntPtr)puDataSetting;
 					// A private copy is handed to the native call and freed in finally, so the
 					// native side must copy it.
-					Marshal.Copy(arData, arData.GetLowerBound(0), intPtrData, nDataSize);
+					Marshal.Copy(arData, arData.GetLowerBound(0), intData, nDataSize);
 
 					PngNative.SetUnknownChunk(m_pReader, (CLayeredPngReader.tagUnknownChunkType)ucType, puDataSetting, (ulong)nDataSize);
 
@@ -345,9 +325,7 @@ namespace PritaVel
 		unsafe public bool GetMainImage(IntPtr hDC, int x, int y)
 		{
 			// hDC must be a valid device context handle; it is passed through without checks.
-			bool	bRet	= PngNative.GetMainImage(m_pReader, (HDC__ *)hDC.ToPointer(), x, y);
-
-			return	bRet;
+			return	PngNative.GetMainImage(m_pReader, (HDC__ *)hDC.ToPointer(), x, y);
 		}
 
 
@@ -358,9 +336,7 @@ namespace PritaVel
 		unsafe public string GetAuthor()
 		{
 			// All metadata getters convert the native ANSI text into a new managed string.
-			string	lpRet	= AnsiToUnicodeString(PngNative.GetAuthor(m_pReader));
-
-			return	lpRet;
+			return	AnsiToUnicodeString(PngNative.GetAuthor(m_pReader));
 		}
 
 		/// <summary>
@@ -369,10 +345,7 @@ namespace PritaVel
 		/// <returns>Rٕ</returns>
 		unsafe public string GetTitle()
 		{
-			string	lpRet	= AnsiToUnicodeString(PngNative.GetTitle(m_pReader));
-
-
-			return	lpRet;
+			return	AnsiToUnicodeString(PngNative.GetTitle(m_pReader));
 		}
 
 		/// <summary>
@@ -381,10 +354,7 @@ namespace PritaVel
 		/// <returns>Rٕ</returns>
 		unsafe public string GetDescription()
 		{
-			string	lpRet	= AnsiToUnicodeString(PngNative.GetDescription(m_pReader));
-
-
-			return	lpRet;
+			return	AnsiToUnicodeString(PngNative.GetDescription(m_pReader));
 		}
 
 		/// <summary>
@@ -393,10 +363,7 @@ namespace PritaVel
 		/// <returns>Rٕ</returns>
 		unsafe public string GetCopyright()
 		{
-			string	lpRet	= AnsiToUnicodeString(PngNative.GetCopyright(m_pReader));
-
-
-			return	lpRet;
+			return	AnsiToUnicodeString(PngNative.GetCopyright(m_pReader));
 		}
 
 		/// <summary>
@@ -405,9 +372,7 @@ namespace PritaVel
 		/// <returns>Rٕ</returns>
 		unsafe public string GetSoftwareName()
 		{
-			string	lpRet	= AnsiToUnicodeString(PngNative.GetSoftwareName(m_pReader));
-
-			return	lpRet;
+			return	AnsiToUnicodeString(PngNative.GetSoftwareName(m_pReader));
 		}
 
 		/// <summary>
@@ -416,9 +381,7 @@ namespace PritaVel
 		/// <returns>Rٕ</returns>
 		unsafe public string GetDisclaimer()
 		{
-			string	lpRet	= AnsiToUnicodeString(PngNative.GetDisclaimer(m_pReader));
-		
-			return	lpRet;
+			return	AnsiToUnicodeString(PngNative.GetDisclaimer(m_pReader));
 		}
 
 		/// <summary>
@@ -427,10 +390,7 @@ namespace PritaVel
 		/// <returns>Rٕ</returns>
 		unsafe public string GetWarning()
 		{
-			string	lpRet	= AnsiToUnicodeString(PngNative.GetWarning(m_pReader));
-
-
-			return	lpRet;
+			return	AnsiToUnicodeString(PngNative.GetWarning(m_pReader));
 		}
 
 		/// <summary>
@@ -439,10 +399,7 @@ namespace PritaVel
 		/// <returns>Rٕ</returns>
 		unsafe public string GetSource()
 		{
-			string	lpRet	= AnsiToUnicodeString(PngNative.GetSource(m_pReader));
-		
-		
-			return	lpRet;
+			return	AnsiToUnicodeString(PngNative.GetSource(m_pReader));
 		}
 
 		/// <summary>
@@ -451,10 +408,7 @@ namespace PritaVel
 		/// <returns>Rٕ</returns>
 		unsafe public string GetComment()
 		{
-			string	lpRet	= AnsiToUnicodeString(PngNative.GetComment(m_pReader));
-
-
-			return	lpRet;
+			return	AnsiToUnicodeString(PngNative.GetComment(m_pReader));
 		}
 
 		protected override void Dispose(bool bDisposing)

@@ -128,9 +128,6 @@ namespace PritaVel
 
 			tBITMAPDATA				*pBitmapData = null;
 
-			pBmData	= null;
-			pBitmapData	= null;
-
 			bool	bRet	= false;
 
 			try
@@ -330,8 +327,6 @@ namespace PritaVel
 		{
 			byte[]		pRet	= null;
 
-			pRet = null;
-
 			// A size of zero or a null pointer returns null instead of an empty array.
 			ulong	ulSize		= PngNative.GetUnknownChunkDataSize(m_pSaver, nIndex);
 			byte*	pGetData	= PngNative.GetUnknownChunkData(m_pSaver, nIndex);
@@ -353,9 +348,7 @@ namespace PritaVel
 		/// <returns>TY</returns>
 		unsafe public long GetUnknownChunkDataSize(int nIndex)
 		{
-			long	lnRet	= (long)PngNative.GetUnknownChunkDataSize(m_pSaver, nIndex);
-
-			return	lnRet;
+			return	(long)PngNative.GetUnknownChunkDataSize(m_pSaver, nIndex);
 		}
 
 		/// <summary>
@@ -364,9 +357,7 @@ namespace PritaVel
 		/// <returns>ݒ Run:j[N`j[N`}} Ι:0)</returns>
 		unsafe public int GetUnknownChunkDataNum()
 		{
-			int		nRet	= PngNative.GetUnknownChunkDataNum(m_pSaver);
-
-			return	nRet;
+			return	PngNative.GetUnknownChunkDataNum(m_pSaver);
 		}
 
 		/// <summary>

@@ -31,8 +31,7 @@ namespace PritaVel
 		{
 			// Uses top-down row order, and every overload here passes false as the last flag. The
 			// returned Bitmap holds GDI+ resources, so the caller disposes it.
-			Bitmap	bmpNew = PngToBitmap( arInPngData, true, false );
-			return bmpNew;
+			return PngToBitmap( arInPngData, true, false );
 		}
 
 		/*
@@ -43,8 +42,7 @@ namespace PritaVel
 		static public Bitmap PngToBitmap( byte[] arInPngData, [MarshalAs(UnmanagedType.U1)]bool bTopDown )
 		{
 			// Only the row order comes from the caller; the last flag stays false.
-			Bitmap	bmpNew = PngToBitmap( arInPngData, bTopDown, false );
-			return bmpNew;
+			return PngToBitmap( arInPngData, bTopDown, false );
 		}
 
 		/*
@@ -58,8 +56,7 @@ namespace PritaVel
 		{
 			// Uses top-down row order with the last flag false. nWidth and nHeight must match the
 			// pixel layout held in arInData.
-			Bitmap	bmpNew = UnzipBitmap( arInData, nWidth, nHeight, bAlphaDIB, true, false );
-			return bmpNew;
+			return UnzipBitmap( arInData, nWidth, nHeight, bAlphaDIB, true, false );
 		}
 
 		/*
@@ -78,8 +75,7 @@ namespace PritaVel
 			[MarshalAs(UnmanagedType.U1)]bool		bTopDown
 		)
 		{
-			Bitmap	bmpNew = UnzipBitmap( arInData, nWidth, nHeight, bAlphaDIB, bTopDown, false );
-			return bmpNew;
+			return UnzipBitmap( arInData, nWidth, nHeight, bAlphaDIB, bTopDown, false );
 		}
 
 		#endregion

@@ -28,11 +28,7 @@ namespace SysaRia.PEraser
         {
             unsafe
             {
-                void* pHDC_Wnd = hdcWnd.ToPointer();
-                void* pHDC_Rep = hdcRep.ToPointer();
-                void* pHDC_Alpha = hdcAlpha.ToPointer();
-                
-                return m_pPEraser->FillRect((HDC__*)pHDC_Wnd, (HDC__*)pHDC_Rep, x, y, width, height, (HDC__*)pHDC_Alpha, nAlpha, null);
+                return m_pPEraser->FillRect((HDC__*)hdcWnd.ToPointer(), (HDC__*)hdcRep.ToPointer(), x, y, width, height, (HDC__*)hdcAlpha.ToPointer(), nAlpha, null);
             }
         }
 
@@ -103,11 +99,7 @@ namespace SysaRia.PEraser
         {
             unsafe
             {
-                void* pHDC_Wnd = hdcWnd.ToPointer();
-                void *pHDC_Rep = hdcRep.ToPointer();
-                void *pHDC_Alpha = hdcAlpha.ToPointer();
-
-                return m_pPEraser->PointTo((HDC__*)pHDC_Wnd, (HDC__*)pHDC_Rep, x, y, p, (HDC__*)pHDC_Alpha, null);
+                return m_pPEraser->PointTo((HDC__*)hdcWnd.ToPointer(), (HDC__*)hdcRep.ToPointer(), x, y, p, (HDC__*)hdcAlpha.ToPointer(), null);
             }
         }
 
