@@ -432,7 +432,7 @@ namespace PritaVel
 					}
 				}
 
-				State<ChunkList>( pSaver ).Add( new PngChunk( s_arChunkType[0], msData.ToArray() ) );
+				State<ChunkList>( pSaver ).Add( new PngChunk( s_arChunkType[(int)CLayeredPngReader.tagUnknownChunkType.AlphaDIB], msData.ToArray() ) );
 			}
 
 			return	true;
@@ -444,7 +444,7 @@ namespace PritaVel
 			Marshal.Copy( (IntPtr)pHeader, arData, 0, sizeof(tagLayerHeader) );
 			Marshal.Copy( (IntPtr)pData, arData, sizeof(tagLayerHeader), (int)ulSize );
 
-			State<ChunkList>( pSaver ).Add( new PngChunk( s_arChunkType[1], arData ) );
+			State<ChunkList>( pSaver ).Add( new PngChunk( s_arChunkType[(int)CLayeredPngReader.tagUnknownChunkType.FigureData], arData ) );
 
 			return	true;
 		}
