@@ -17,11 +17,6 @@ namespace SysaRia.PEraser
         private tTEXTURETYPE m_enTextureType;
         private HBITMAP__* m_hTexture;
 
-        public static void delete(void* pObject)
-        {
-            PritaVel.PngNative.Delete(pObject);
-        }
-
         public bool Initialize(tTEXTURETYPE enTextureType)
         {
             m_enTextureType = enTextureType;

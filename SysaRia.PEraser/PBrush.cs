@@ -17,7 +17,7 @@ namespace PBrush
         public abstract bool LayerPointTo(Bitmap bmAlpha, int x, int y, int p);
 
         /// <summary>
-        /// The locked bitmap for the native side; the caller frees it with CPEraser.delete.
+        /// The locked bitmap for the native side; the caller frees it with PngNative.Delete.
         /// </summary>
         protected static unsafe tBITMAPDATA* ConvertBitmapData(BitmapData bmData)
         {

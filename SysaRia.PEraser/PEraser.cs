@@ -56,7 +56,7 @@ namespace SysaRia.PEraser
                 try
                 {
                     // ConvertBitmapData returns a native allocation that this method owns and must
-                    // free with CPEraser.delete once the call is done.
+                    // free with PngNative.Delete once the call is done.
                     LayerData = ConvertBitmapData(dataLayer);
 
                     // Null device contexts with non-null layer data make the native eraser work on
@@ -71,7 +71,7 @@ namespace SysaRia.PEraser
                     bmAlpha.UnlockBits(dataLayer);
 
                     if (LayerData != null)
-                        CPEraser.delete(LayerData);
+                        PritaVel.PngNative.Delete(LayerData);
                 }
 
                 return lRet;
@@ -130,7 +130,7 @@ namespace SysaRia.PEraser
                     bmAlpha.UnlockBits(dataLayerAlpha);
 
                     if (LayerData != null)
-                        CPEraser.delete(LayerData);
+                        PritaVel.PngNative.Delete(LayerData);
                 }
 
                 return lRet;

@@ -21,7 +21,7 @@ namespace SysaRia.PEraser
         {
             unsafe
             {
-                CPEraser.delete(m_pPEraser);
+                PritaVel.PngNative.Delete(m_pPEraser);
                 m_pPEraser = null;
             }
         }
